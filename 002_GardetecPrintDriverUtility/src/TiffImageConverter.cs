@@ -5,9 +5,6 @@ namespace Gardetec.PrintDriver.Utility
 {
   public class TiffImageConverter
   {
-    private static string _filenameFmt = @"{0}.gif";
-    private static int _thumbWidth = 100;
-
     static public int GetPageCount(string tifFilename)
     {
       using (Image tif = Image.FromFile(tifFilename))
@@ -22,7 +19,7 @@ namespace Gardetec.PrintDriver.Utility
     /// </summary>
     static public string BuildPage(string tifFilename, string thumbsFolder, string pagesFolder, int pageIndex)
     {
-      string filename = string.Format(_filenameFmt, (pageIndex + 1).ToString());
+      string filename = string.Format(@"{0}.gif", (pageIndex + 1).ToString());
       using (Image tif = Image.FromFile(tifFilename))
       {
         tif.SelectActiveFrame(FrameDimension.Page, pageIndex);
@@ -30,9 +27,8 @@ namespace Gardetec.PrintDriver.Utility
         using (Bitmap page = new Bitmap(tif))
         {
           page.Save(pagesFolder + filename, ImageFormat.Gif);
-          // The thumbnail keeps the aspect ratio of the page
-          int thumbHeight = page.Height * _thumbWidth / page.Width;
-          using (Bitmap thumb = new Bitmap(page, _thumbWidth, thumbHeight))
+          // The thumbnail is 100 pixels wide and keeps the aspect ratio of the page
+          using (Bitmap thumb = new Bitmap(page, 100, page.Height * 100 / page.Width))
           {
             thumb.Save(thumbsFolder + filename, ImageFormat.Gif);
           }
