@@ -10,6 +10,6 @@ mkdir -p "${2:-run}" && cd "${2:-run}"
 mkdir -p 'C:\gardetec\temp\'
 # config.xml names the fax program stand-in, when there is none yet
 [ -f 'C:\gardetec\config.xml' ] || sed "s|<printdriverapp>.*</printdriverapp>|<printdriverapp>$root/stubs/FaxProgram/bin/Debug/net48/FaxProgram.exe</printdriverapp>|" \
-  "$root/001_PrintDriverHelper/config.xml" > 'C:\gardetec\config.xml'
+  "$root/PrintDriverHelper/config.xml" > 'C:\gardetec\config.xml'
 cp "$tif" "C:\\gardetec\\temp\\FXP-$(whoami | tr a-z A-Z).TIF"
-mono "$root/001_PrintDriverHelper/bin/Debug/net48/PrintDriverHelper.exe"
+mono "$root/PrintDriverHelper/bin/Debug/net48/PrintDriverHelper.exe"
