@@ -157,7 +157,7 @@ namespace Gardetec.PrintDriver.Utility
           elPage.SetAttribute("fileid", firstFileId);
           elPage.SetAttribute("rotation", "0");
           elPage.SetAttribute("active", "true");
-          XmlElement elAnnotations = (XmlElement)elPage.AppendChild(faxDoc.CreateElement("annotations"));
+          elPage.AppendChild(faxDoc.CreateElement("annotations"));
           pageNbr++;
         }
 
@@ -248,7 +248,7 @@ namespace Gardetec.PrintDriver.Utility
           elPage.SetAttribute("fileid", fileId.ToString());
           elPage.SetAttribute("rotation", "0");
           elPage.SetAttribute("active", "true");
-          XmlElement elAnnotations = (XmlElement)elPage.AppendChild(faxDoc.CreateElement("annotations"));
+          elPage.AppendChild(faxDoc.CreateElement("annotations"));
         }
         // Save the <fax>/fax.xml file
         faxDoc.Save(_faxXmlFileName);
@@ -290,7 +290,6 @@ namespace Gardetec.PrintDriver.Utility
 
     static public string GetDocumentFilename()
     {
-      System.IO.FileInfo fi = null;
       string documentFilename = string.Empty;
       System.IO.DirectoryInfo di = new System.IO.DirectoryInfo(_tempFolder);
       if (di.Exists)
@@ -298,16 +297,16 @@ namespace Gardetec.PrintDriver.Utility
         try
         {
           string userDocumentFilenameFmt = "FXP-{0}.TIF";
-          string userDocumentFilename1Fmt = "{0}{1}";
+          string userDocumentPathFmt = "{0}{1}";
           string userName = Environment.UserName.ToUpper();
           string userDocumentFilename = string.Format(userDocumentFilenameFmt, userName);
-          string userDocumentFilename1 = string.Format(userDocumentFilename1Fmt, _tempFolder, userDocumentFilename);
-          System.IO.FileInfo fiUserFax = new System.IO.FileInfo(userDocumentFilename1);
+          string userDocumentPath = string.Format(userDocumentPathFmt, _tempFolder, userDocumentFilename);
+          System.IO.FileInfo fiUserFax = new System.IO.FileInfo(userDocumentPath);
           // A TIF named after the current user, upper-cased, takes precedence. Otherwise the first
           // FXP-*.tif that GetFiles returns is used, and that order is not guaranteed.
           if (fiUserFax.Exists)
           {
-            documentFilename = userDocumentFilename1;
+            documentFilename = userDocumentPath;
           }
           else
           {
